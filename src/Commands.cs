@@ -77,7 +77,7 @@ namespace CADnormLegende
                 regKey.SetValue("CnBlockCount", qty ? 1 : 0);
                 regKey.SetValue("CnAttributes", allAtts ? 1 : 0);
                 regKey.SetValue("CnAutoScale", autoScale ? 1 : 0);
-                regKey.SetValue("CnTablelayer", allLayers ? 1 : 0);
+                regKey.SetValue("CnTableLayer", allLayers ? 1 : 0);
             }
             // Only insertions living in model space are accepted, including those picked through a
             // paper space viewport.

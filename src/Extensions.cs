@@ -10,6 +10,56 @@ namespace CADnormLegende
     internal static class Extensions
     {
         /// <summary>
+        /// Opens the object in the innermost transaction open on its own database.
+        /// </summary>
+        public static T GetObject<T>(this ObjectId id, OpenMode mode = OpenMode.ForRead) where T : DBObject
+        {
+            return (T)id.Database.TransactionManager.TopTransaction.GetObject(id, mode);
+        }
+
+        /// <summary>
+        /// Opens each object and keeps those of type T.
+        /// </summary>
+        public static IEnumerable<T> GetObjects<T>(this IEnumerable<ObjectId> ids, OpenMode mode) where T : DBObject
+        {
+            return ids.Select(id => id.GetObject<DBObject>(mode)).OfType<T>();
+        }
+
+        /// <summary>
+        /// Opens the attribute references of a block reference.
+        /// </summary>
+        public static IEnumerable<AttributeReference> GetObjects(this AttributeCollection atts)
+        {
+            return atts.Cast<ObjectId>().GetObjects<AttributeReference>(OpenMode.ForRead);
+        }
+
+        /// <summary>
+        /// An anonymous dynamic-block copy (*U..) reports the name of the dynamic block it comes
+        /// from; any other reference its own name.
+        /// </summary>
+        public static string GetEffectiveName(this BlockReference br)
+        {
+            return br.IsDynamicBlock
+                ? br.DynamicBlockTableRecord.GetObject<BlockTableRecord>().Name
+                : br.Name;
+        }
+
+        public static BlockTableRecord GetCurrentSpace(this Database db, OpenMode mode)
+        {
+            return db.CurrentSpaceId.GetObject<BlockTableRecord>(mode);
+        }
+
+        /// <summary>
+        /// Appends the entity to the record and to the innermost open transaction.
+        /// </summary>
+        public static ObjectId Add(this BlockTableRecord btr, Entity entity)
+        {
+            var id = btr.AppendEntity(entity);
+            btr.Database.TransactionManager.TopTransaction.AddNewlyCreatedDBObject(entity, true);
+            return id;
+        }
+
+        /// <summary>
         /// Builds one row per distinct block, using BlockAttributeEqualityComparer to count
         /// duplicates, with one column per attribute tag found.
         /// </summary>
