@@ -168,8 +168,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public Database Database { get; internal set; }
         public ObjectId ObjectId => Database == null ? ObjectId.Null : new ObjectId(this);
-        public ObjectId OwnerId { get; internal set; }
-        public bool IsAProxy { get; set; }
+        public bool IsAProxy { get; }
         public void Dispose() { }
     }
 
@@ -206,7 +205,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public ObjectId AppendEntity(Entity entity)
         {
-            Database.Add(entity).OwnerId = ObjectId;
+            Database.Add(entity);
             _entities.Add(entity.ObjectId);
             return entity.ObjectId;
         }
@@ -226,7 +225,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public ObjectId SetAt(string name, DBObject obj)
         {
-            Database.Add(obj).OwnerId = ObjectId;
+            Database.Add(obj);
             return _entries[name] = obj.ObjectId;
         }
     }
@@ -242,7 +241,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Layout : DBObject
     {
-        public CustomScale CustomPrintScale { get; set; } = new CustomScale(1, 1);
+        public CustomScale CustomPrintScale { get; } = new CustomScale(1, 1);
     }
 
     public class LayoutManager
@@ -274,7 +273,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public ObjectId AppendAttribute(AttributeReference attribute)
         {
-            _owner.Database.Add(attribute).OwnerId = _owner.ObjectId;
+            _owner.Database.Add(attribute);
             Add(attribute.ObjectId);
             return attribute.ObjectId;
         }
