@@ -133,16 +133,12 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
 
-        private IEnumerable<Entity> Space(string name)
-        {
-            var db = _document.Database;
-            var space = ((BlockTable)db.BlockTableId.Object)[name];
-            return ((BlockTableRecord)space.Object).Select(id => (Entity)id.Object);
-        }
+        private static IEnumerable<Entity> Entities(ObjectId space) =>
+            ((BlockTableRecord)space.Object).Select(id => (Entity)id.Object);
 
         /// <summary>As if the user picked every object of the current space that the filter takes.</summary>
         public PromptSelectionResult GetSelection(PromptSelectionOptions options, SelectionFilter filter) =>
-            new PromptSelectionResult(Space(((BlockTableRecord)_document.Database.CurrentSpaceId.Object).Name)
+            new PromptSelectionResult(Entities(_document.Database.CurrentSpaceId)
                 .Where(filter.Matches).Select(e => e.ObjectId).ToArray());
 
         public PromptSelectionResult GetSelection(SelectionFilter filter) => GetSelection(null, filter);
@@ -152,7 +148,8 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptSelectionResult SelectWindowPolygon(Point3dCollection polygon, SelectionFilter filter)
         {
             var pts = polygon.Select(p => p.TransformBy(CurrentUserCoordinateSystem)).ToArray();
-            return new PromptSelectionResult(Space(BlockTableRecord.ModelSpace).OfType<BlockReference>()
+            var modelSpace = ((BlockTable)_document.Database.BlockTableId.Object)[BlockTableRecord.ModelSpace];
+            return new PromptSelectionResult(Entities(modelSpace).OfType<BlockReference>()
                 .Where(br => (filter == null || filter.Matches(br)) && Inside(pts, br.Position))
                 .Select(br => br.ObjectId).ToArray());
         }
