@@ -102,12 +102,13 @@ namespace CADnormLegende
                     }
                 }
             }
-            // Empty attribute values are dropped; ToDictionary throws if two attributes share a
-            // tag.
+            // Empty attribute values are dropped; of two attributes sharing a tag, the first is
+            // kept.
             var atts = br.AttributeCollection
                 .GetObjects()
                 .Where(att => !String.IsNullOrEmpty(att.TextString))
-                .ToDictionary(att => att.Tag, att => att.TextString);
+                .GroupBy(att => att.Tag)
+                .ToDictionary(g => g.Key, g => g.First().TextString);
 
             // In cn mode only CN_DESIGN is copied, and the "Modèle" entry added above is kept as
             // well.
