@@ -70,14 +70,14 @@ namespace CADnormLegende
             var qty = dlg.chkQty.Checked;
             var allAtts = dlg.chkAll.Checked;
             var autoScale = dlg.chkScale.Checked;
-            var allLayers = dlg.optCurrent.Checked;
+            var currentLayer = dlg.optCurrent.Checked;
             using (var regKey = Registry.CurrentUser.CreateSubKey("Software\\FenraVan\\CADnorm\\Legende"))
             {
                 regKey.SetValue("CnBlockType", allBlks ? 0 : 1);
                 regKey.SetValue("CnBlockCount", qty ? 1 : 0);
                 regKey.SetValue("CnAttributes", allAtts ? 1 : 0);
                 regKey.SetValue("CnAutoScale", autoScale ? 1 : 0);
-                regKey.SetValue("CnTableLayer", allLayers ? 1 : 0);
+                regKey.SetValue("CnTableLayer", currentLayer ? 1 : 0);
             }
             // Only insertions living in model space are accepted, including those picked through a
             // paper space viewport.
@@ -128,11 +128,11 @@ namespace CADnormLegende
                     .ToArray();
 
                 //Select table style //
-                var tableStylentity = acCurDb.TableStyleDictionaryId;
-                var tableStyleEntity = tableStylentity.GetObject<DBDictionary>(OpenMode.ForRead);
+                var tableStyleDictId = acCurDb.TableStyleDictionaryId;
+                var tableStyleDict = tableStyleDictId.GetObject<DBDictionary>(OpenMode.ForRead);
                 // Uses the drawing's Cn_Legende table style if it exists; otherwise it is cloned
                 // in from CADnorm_Styles.dwg found on the support path.
-                if (tableStyleEntity.Contains("Cn_Legende"))
+                if (tableStyleDict.Contains("Cn_Legende"))
                 {
                     Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("ctablestyle", "Cn_Legende");
                 }
@@ -147,16 +147,16 @@ namespace CADnormLegende
                             dwgToClone.ReadDwgFile(strFileName, FileShare.Read, false, "");
                             using (Transaction tr2 = dwgToClone.TransactionManager.StartTransaction())
                             {
-                                DBDictionary tableStyleEntityClone =
+                                DBDictionary tableStyleDictClone =
                                     dwgToClone.TableStyleDictionaryId.GetObject<DBDictionary>(OpenMode.ForRead);
-                                tableStyleToClone.Add(tableStyleEntityClone.GetAt("Cn_Legende"));
+                                tableStyleToClone.Add(tableStyleDictClone.GetAt("Cn_Legende"));
 
                                 tr2.Commit();
                             }
                             var idMap = new IdMapping();
                             // DuplicateRecordCloning.Ignore keeps any existing entry with the same
                             // name; cloning is only reached when the name is absent.
-                            dwgToClone.WblockCloneObjects(tableStyleToClone, tableStylentity, idMap,
+                            dwgToClone.WblockCloneObjects(tableStyleToClone, tableStyleDictId, idMap,
                                 DuplicateRecordCloning.Ignore, false);
                             Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("ctablestyle", "Cn_Legende");
                         }
@@ -178,7 +178,7 @@ namespace CADnormLegende
                 var insPt = retPoint.Value.TransformBy(acDocEd.CurrentUserCoordinateSystem);
                 using (var tr2 = acCurDb.TransactionManager.StartTransaction())
                 {
-                    var bTable = acCurDb.GetCurrentSpace(OpenMode.ForWrite);
+                    var curSpace = acCurDb.GetCurrentSpace(OpenMode.ForWrite);
                     double tblScale;
                     if (acCurDb.TileMode)
                     {
@@ -200,7 +200,7 @@ namespace CADnormLegende
                     // When tables are not put on the current layer, each goes on its group's layer
                     // and value cells get ACI color 7 so the text stays readable regardless of the
                     // layer color.
-                    if (!allLayers)
+                    if (!currentLayer)
                     {
                         acTable.Layer = group.Key;
                         for (int i = 0; i < acTable.Rows.Count; i++)
@@ -213,7 +213,7 @@ namespace CADnormLegende
                         }
                     }
 
-                    bTable.Add(acTable);
+                    curSpace.Add(acTable);
                     tr2.Commit();
                 }
             }
@@ -276,7 +276,7 @@ namespace CADnormLegende
                     }
                     // Maps paper space points to the model space display plane: undoes the
                     // viewport scale and offset around its center, then shifts to the view center.
-                    var objectToScreenCoodSystem = (Matrix3d.Scaling(vp.CustomScale, vp.CenterPoint) * Matrix3d.Displacement(vp.CenterPoint.GetAsVector()) *
+                    var objectToScreenCoordSystem = (Matrix3d.Scaling(vp.CustomScale, vp.CenterPoint) * Matrix3d.Displacement(vp.CenterPoint.GetAsVector()) *
                                  Matrix3d.Displacement(new Point3d(-vp.ViewCenter.X, -vp.ViewCenter.Y, 0).GetAsVector()))
                     .Inverse();
             // Takes display plane points into WCS through the view direction, target and twist.
@@ -286,7 +286,7 @@ namespace CADnormLegende
             // The selection functions expect UCS points, so the combined result is finally taken
             // into the current UCS.
             var toUcsMat = acDocEd.CurrentUserCoordinateSystem.Inverse() * objectToWorldCoordSystem *
-                           objectToScreenCoodSystem;
+                           objectToScreenCoordSystem;
 
                     var vpBoundary = GetViewPortBoundary(vp, tr)
                         .Select(pt => pt.TransformBy(toUcsMat)).ToArray();
