@@ -65,15 +65,15 @@ namespace CADnormLegende
         /// </summary>
         public static DataTable ToDataTable(this IEnumerable<BlockAttribute> blockAtts, string name)
         {
-            var driversDt = new DataTable(name);
-            driversDt.Columns.Add("Symbole", typeof(string));
-            driversDt.Columns.Add("Nom", typeof(string));
-            driversDt.Columns.Add("Qté", typeof(int));
+            var legendDt = new DataTable(name);
+            legendDt.Columns.Add("Symbole", typeof(string));
+            legendDt.Columns.Add("Nom", typeof(string));
+            legendDt.Columns.Add("Qté", typeof(int));
             foreach (var blk in blockAtts.GroupBy(blk => blk, (blk, blks) => new {Block = blk, Count = blks.Count()}, new BlockAttributeEqualityComparer()))
             {
                 // Name fills both Symbole and Nom; Nom is replaced by the CN_DESIGN attribute when
                 // present.
-                var row = driversDt.Rows.Add(blk.Block.Name, blk.Block.Name, blk.Count);
+                var row = legendDt.Rows.Add(blk.Block.Name, blk.Block.Name, blk.Count);
                 if (blk.Block.Attributes.ContainsKey("CN_DESIGN"))
                 {
                     row["Nom"] = blk.Block.Attributes["CN_DESIGN"];
@@ -82,19 +82,19 @@ namespace CADnormLegende
                 }
                 foreach (var att in blk.Block.Attributes)
                 {
-                    if (!driversDt.Columns.Contains(att.Key)) driversDt.Columns.Add(att.Key, typeof(string));
+                    if (!legendDt.Columns.Contains(att.Key)) legendDt.Columns.Add(att.Key, typeof(string));
                     row[att.Key] = att.Value;
                 }
             }
             // The quantity column is moved to the end, after the attribute columns added during
             // the loop; ToAcadTable relies on it being last.
-            driversDt.Columns.Add("Quantité", typeof(int));
-            foreach (DataRow row in driversDt.Rows)
+            legendDt.Columns.Add("Quantité", typeof(int));
+            foreach (DataRow row in legendDt.Rows)
             {
                 row["Quantité"] = row["Qté"];
             }
-            driversDt.Columns.Remove("Qté");
-            return driversDt;
+            legendDt.Columns.Remove("Qté");
+            return legendDt;
         }
         
         /// <summary>
