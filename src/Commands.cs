@@ -342,9 +342,8 @@ namespace CADnormLegende
             if (vp.NonRectClipOn)
             {
                 var obj = (Entity)tr.GetObject(vp.NonRectClipEntityId, OpenMode.ForRead);
-                if (obj is Polyline)
+                if (obj is Polyline vpPoly)
                 {
-                    var vpPoly = (Polyline)obj;
                     for (var i = 0; i < vpPoly.NumberOfVertices; i++)
                     {
                         var pt = vpPoly.GetPoint3dAt(i);
@@ -360,9 +359,8 @@ namespace CADnormLegende
                         }
                     }
                 }
-                else if (obj is Curve)
+                else if (obj is Curve curve)
                 {
-                    var curve = (Curve)obj;
                     for (var d = 0.0; d < curve.GetDistanceAtParameter(curve.EndParam); d += 2)
                     {
                         retVals.Add(curve.GetPointAtDist(d));
